@@ -129,6 +129,8 @@ namespace MyWinPref.Tests
                 Assert.Equal(0, box.Run(out output, "--revert"));
                 Assert.Contains("已撤销最近的更改：", output);
                 Assert.Equal(before, File.ReadAllBytes(box.LexPath));
+                Assert.False(File.Exists(box.UserValuesFile(ClassicKey)));
+                Assert.False(File.Exists(box.UserValuesFile(ClassicKeyNew)));
 
                 Assert.Equal(0, box.Run(out output, "--status"));
                 Assert.Contains("经典右键菜单：未启用", output);
