@@ -104,7 +104,7 @@ namespace MyWinPref.Tests
             foreach (PhraseEntry entry in refused)
             {
                 Exception ex = Assert.ThrowsAny<ArgumentException>(delegate { LexFile.Validate(entry); });
-                Assert.True(ex.Message[0] > 0x2E80, ex.Message);
+                Assert.Matches("[\u4e00-\u9fff]", ex.Message);
             }
         }
     }
