@@ -1,7 +1,7 @@
 /*
  * Makes Explorer pick up changed settings. NotifyShellChanged sends a shell change notification
- * and ignores failures. Restart ends every explorer process, waits for one to come back, starts
- * one itself if none does, and then sends the notification.
+ * and ignores failures. Restart ends every explorer process, waits for one to come back in this
+ * session, starts one itself if none does, and then sends the notification.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -48,11 +48,13 @@ namespace MyWinPref
                         log.Warn("结束 explorer.exe 失败：" + ex.Message);
                     }
                 }
-                // Polls 20 times at 250 ms, about 5 seconds in all, for a relaunched Explorer.
+                // Polls 20 times at 250 ms, about 5 seconds in all, for a relaunched Explorer in this
+                // session; another user's explorer, which could not be ended, does not count.
+                int session = System.Diagnostics.Process.GetCurrentProcess().SessionId;
                 for (int i = 0; i < 20; i++)
                 {
                     System.Threading.Thread.Sleep(250);
-                    if (System.Diagnostics.Process.GetProcessesByName("explorer").Length > 0)
+                    if (Array.Exists(System.Diagnostics.Process.GetProcessesByName("explorer"), delegate(System.Diagnostics.Process e) { return e.SessionId == session; }))
                     {
                         NotifyShellChanged();
                         log.Info("资源管理器已重启。");

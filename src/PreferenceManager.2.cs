@@ -93,9 +93,9 @@ namespace MyWinPref
             item.Supported = true;
 
             // A missing Hidden value reads as the fallback 2, so only an explicit 1 counts as
-            // Applied.
+            // Applied; when ShowSuperHidden is configured, it must be 1 as well.
             int hidden = RegistryHelper.GetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "Hidden", 2);
-            if (hidden == 1)
+            if (hidden == 1 && (!config.tweaks.showSuperHidden || RegistryHelper.GetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ShowSuperHidden", 0) == 1))
             {
                 item.State = TweakState.Applied;
                 item.StateText = "已显示";
@@ -375,9 +375,9 @@ namespace MyWinPref
                         RegistryHelper.SetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "Hidden", 1);
                         hiddenChanged = true;
                     }
-                    // ShowSuperHidden is written whenever configured, even if Hidden was already
-                    // 1, because Inspect never reads it. So hiddenChanged can be true for an item
-                    // whose state was Applied.
+                    // ShowSuperHidden is written whenever configured, even if the item was
+                    // already Applied. So hiddenChanged can be true for an item whose state was
+                    // Applied.
                     if (config.tweaks.showSuperHidden)
                     {
                         RegistryHelper.SetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ShowSuperHidden", 1);

@@ -161,17 +161,19 @@ namespace MyWinPref.Tests
         [Fact]
         public void ShowSuperHiddenIsWrittenOnlyWhenConfigured()
         {
-            foreach (bool superHidden in new bool[] { false, true })
+            using (Sandbox box = new Sandbox(Windows11))
             {
-                using (Sandbox box = new Sandbox(Windows11))
-                {
-                    AppConfig config = AppConfig.CreateDefault();
-                    config.tweaks.showSuperHidden = superHidden;
-                    config.Save(box.ConfigPath);
-                    string output;
-                    Assert.Equal(0, box.Run(out output, "--apply", "--no-restart"));
-                    Assert.Equal(superHidden, File.ReadAllText(box.UserValuesFile(AdvancedKey)).Contains("\"ShowSuperHidden\""));
-                }
+                AppConfig config = AppConfig.CreateDefault();
+                config.Save(box.ConfigPath);
+                string output;
+                Assert.Equal(0, box.Run(out output, "--apply", "--no-restart"));
+                Assert.DoesNotContain("\"ShowSuperHidden\"", File.ReadAllText(box.UserValuesFile(AdvancedKey)));
+
+                // Configured once every other item is already applied, it is still pending.
+                config.tweaks.showSuperHidden = true;
+                config.Save(box.ConfigPath);
+                Assert.Equal(0, box.Run(out output, "--apply", "--no-restart"));
+                Assert.Contains("\"ShowSuperHidden\"", File.ReadAllText(box.UserValuesFile(AdvancedKey)));
             }
         }
 
