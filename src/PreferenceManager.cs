@@ -63,15 +63,15 @@ namespace MyWinPref
             item.Supported = true;
             // Each CLSID's InprocServer32 key must have an empty default value. The two checks map
             // to Applied (both), Partial (exactly one) or NotApplied (neither).
-            bool cfgOk = RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}"));
-            bool clyOk = RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{51668040-5e31-4023-bbe3-149163bd80f1}"));
+            bool legacyOk = RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(RegistryHelper.ClsidLegacy));
+            bool kb5132061Ok = RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(RegistryHelper.ClsidKb5132061));
 
-            if (cfgOk && clyOk)
+            if (legacyOk && kb5132061Ok)
             {
                 item.State = TweakState.Applied;
                 item.StateText = "已启用";
             }
-            else if (cfgOk || clyOk)
+            else if (legacyOk || kb5132061Ok)
             {
                 item.State = TweakState.Partial;
                 item.StateText = "部分启用";
@@ -94,8 +94,8 @@ namespace MyWinPref
 
             // A missing Hidden value reads as the fallback 2, so only an explicit 1 counts as
             // Applied; when ShowSuperHidden is configured, it must be 1 as well.
-            int hidden = RegistryHelper.GetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "Hidden", 2);
-            if (hidden == 1 && (!config.tweaks.showSuperHidden || RegistryHelper.GetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ShowSuperHidden", 0) == 1))
+            int hidden = RegistryHelper.GetDword(RegistryHelper.AdvancedPath, "Hidden", 2);
+            if (hidden == 1 && (!config.tweaks.showSuperHidden || RegistryHelper.GetDword(RegistryHelper.AdvancedPath, "ShowSuperHidden", 0) == 1))
             {
                 item.State = TweakState.Applied;
                 item.StateText = "已显示";
@@ -117,7 +117,7 @@ namespace MyWinPref
 
             // A missing HideFileExt reads as the fallback 1 (extensions hidden), so only an
             // explicit 0 counts as Applied.
-            int hideExt = RegistryHelper.GetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "HideFileExt", 1);
+            int hideExt = RegistryHelper.GetDword(RegistryHelper.AdvancedPath, "HideFileExt", 1);
             if (hideExt == 0)
             {
                 item.State = TweakState.Applied;
@@ -352,8 +352,8 @@ namespace MyWinPref
                         // The two keys are written in sequence. If the second write throws, the
                         // first key stays written, classicChanged stays false and the error is
                         // reported.
-                        RegistryHelper.SetEmptyDefault(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}"));
-                        RegistryHelper.SetEmptyDefault(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{51668040-5e31-4023-bbe3-149163bd80f1}"));
+                        RegistryHelper.SetEmptyDefault(RegistryHelper.InprocServer32(RegistryHelper.ClsidLegacy));
+                        RegistryHelper.SetEmptyDefault(RegistryHelper.InprocServer32(RegistryHelper.ClsidKb5132061));
                         classicChanged = true;
                         _log.Info("已写入经典右键菜单 CLSID 键。");
                     }
@@ -372,7 +372,7 @@ namespace MyWinPref
                 {
                     if (hiddenItem.State != TweakState.Applied)
                     {
-                        RegistryHelper.SetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "Hidden", 1);
+                        RegistryHelper.SetDword(RegistryHelper.AdvancedPath, "Hidden", 1);
                         hiddenChanged = true;
                     }
                     // ShowSuperHidden is written whenever configured, even if the item was
@@ -380,7 +380,7 @@ namespace MyWinPref
                     // Applied.
                     if (config.tweaks.showSuperHidden)
                     {
-                        RegistryHelper.SetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ShowSuperHidden", 1);
+                        RegistryHelper.SetDword(RegistryHelper.AdvancedPath, "ShowSuperHidden", 1);
                         hiddenChanged = true;
                     }
                     if (hiddenChanged) _log.Info("已设置显示隐藏项目。");
@@ -399,7 +399,7 @@ namespace MyWinPref
                 {
                     if (extItem.State != TweakState.Applied)
                     {
-                        RegistryHelper.SetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "HideFileExt", 0);
+                        RegistryHelper.SetDword(RegistryHelper.AdvancedPath, "HideFileExt", 0);
                         extensionChanged = true;
                         _log.Info("已设置显示文件扩展名。");
                     }
@@ -488,8 +488,8 @@ namespace MyWinPref
 
             _log.Info("开始撤销备份：" + dir);
             bool classicWasInProc = _environment.IsWindows11 &&
-                (RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}")) ||
-                 RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{51668040-5e31-4023-bbe3-149163bd80f1}")));
+                (RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(RegistryHelper.ClsidLegacy)) ||
+                 RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(RegistryHelper.ClsidKb5132061)));
 
             bool ok = BackupManager.Restore(data, dir, _log);
             if (classicWasInProc)
@@ -543,13 +543,13 @@ namespace MyWinPref
         private List<RegistrySnapshot> CaptureRegistrySnapshots(AppConfig config)
         {
             var list = new List<RegistrySnapshot>();
-            list.Add(RegistrySnapshot.Capture(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}"), "", @"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}"));
-            list.Add(RegistrySnapshot.Capture(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{51668040-5e31-4023-bbe3-149163bd80f1}"), "", @"Software\Classes\CLSID\{51668040-5e31-4023-bbe3-149163bd80f1}"));
-            list.Add(RegistrySnapshot.Capture(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "Hidden", ""));
-            list.Add(RegistrySnapshot.Capture(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "HideFileExt", ""));
+            list.Add(RegistrySnapshot.Capture(RegistryHelper.InprocServer32(RegistryHelper.ClsidLegacy), "", RegistryHelper.ClsidLegacy));
+            list.Add(RegistrySnapshot.Capture(RegistryHelper.InprocServer32(RegistryHelper.ClsidKb5132061), "", RegistryHelper.ClsidKb5132061));
+            list.Add(RegistrySnapshot.Capture(RegistryHelper.AdvancedPath, "Hidden", ""));
+            list.Add(RegistrySnapshot.Capture(RegistryHelper.AdvancedPath, "HideFileExt", ""));
             if (config.tweaks.showSuperHidden)
             {
-                list.Add(RegistrySnapshot.Capture(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "ShowSuperHidden", ""));
+                list.Add(RegistrySnapshot.Capture(RegistryHelper.AdvancedPath, "ShowSuperHidden", ""));
             }
             return list;
         }
@@ -560,18 +560,18 @@ namespace MyWinPref
         private bool VerifyClassic()
         {
             if (!_environment.IsWindows11) return true;
-            return RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}")) &&
-                   RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(@"Software\Classes\CLSID\{51668040-5e31-4023-bbe3-149163bd80f1}"));
+            return RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(RegistryHelper.ClsidLegacy)) &&
+                   RegistryHelper.HasEmptyDefault(RegistryHelper.InprocServer32(RegistryHelper.ClsidKb5132061));
         }
 
         private bool VerifyHidden()
         {
-            return RegistryHelper.GetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "Hidden", 2) == 1;
+            return RegistryHelper.GetDword(RegistryHelper.AdvancedPath, "Hidden", 2) == 1;
         }
 
         private bool VerifyExtensions()
         {
-            return RegistryHelper.GetDword(@"Software\Microsoft\Windows\CurrentVersion\Explorer\Advanced", "HideFileExt", 1) == 0;
+            return RegistryHelper.GetDword(RegistryHelper.AdvancedPath, "HideFileExt", 1) == 0;
         }
 
         /// <summary>
