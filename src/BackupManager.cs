@@ -51,7 +51,7 @@ namespace MyWinPref
         /// </summary>
         public static string Create(AppEnvironment environment, List<RegistrySnapshot> registrySnapshots, bool backupLex, Logger log)
         {
-            string folder = CreateFolder();
+            string folder = NewFolderPath();
             Directory.CreateDirectory(folder);
             BackupData data = new BackupData();
             data.CreatedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -90,7 +90,7 @@ namespace MyWinPref
         /// Names the folder with a timestamp to the second. A second backup within the same second
         /// gets -1 appended, then -2, and so on. The folder is only named here; Create makes it.
         /// </summary>
-        private static string CreateFolder()
+        private static string NewFolderPath()
         {
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
             string folder = Path.Combine(AppPaths.BackupRoot, stamp);
