@@ -86,10 +86,9 @@ namespace MyWinPref
             }
             else
             {
-                string fallback = Path.Combine(
+                _baseDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "MyWinPref");
-                _baseDir = fallback;
             }
             // Creation errors are swallowed here, so an unusable folder only shows up later, when
             // file operations on it fail.
